@@ -79,7 +79,7 @@ internal static class Launcher
                     if (uiSmoke) powerShell.AddParameter("UiSmokeTest");
                     if (requestedDataRoot != null) powerShell.AddParameter("DataRoot", requestedDataRoot);
                     Collection<PSObject> results = powerShell.Invoke();
-                    foreach (PSObject result in results) System.Console.WriteLine(result);
+                    foreach (PSObject result in results) Console.WriteLine(result);
                     // Any error record counts as failure, even if the invocation completed; only
                     // the first is reported.
                     if (powerShell.Streams.Error.Count > 0 || powerShell.InvocationStateInfo.State == PSInvocationState.Failed)
@@ -88,7 +88,7 @@ internal static class Launcher
                         // The dialog leaves out the error text; test modes print it to the console
                         // instead.
                         if (!selfTest && !uiSmoke) MessageBox.Show("WS Terminal could not initialize. Keep the complete application folder and use the same Windows account. Credentials have not been included in this message.", "WS Terminal", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        else System.Console.Error.WriteLine(message);
+                        else Console.Error.WriteLine(message);
                         return 1;
                     }
                 }
@@ -100,7 +100,7 @@ internal static class Launcher
             // Flags parsed before a bad argument still apply, so "--self-test --x" reports on the
             // console.
             if (!selfTest && !uiSmoke) MessageBox.Show("WS Terminal could not initialize. Keep the complete application folder and use the same Windows account.", "WS Terminal", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            else System.Console.Error.WriteLine(exception.Message);
+            else Console.Error.WriteLine(exception.Message);
             return 1;
         }
     }
